@@ -205,11 +205,13 @@ namespace SqlServerStandIn
             using var reader = command.ExecuteReader();
             writer.Write((byte)0x81);
             writer.Write((ushort)reader.FieldCount);
+            var isInt = new bool[reader.FieldCount];
             for (int i = 0; i < reader.FieldCount; i++)
             {
                 writer.Write(0);
                 writer.Write((ushort)0x0001);
-                if (reader.GetFieldType(i) == typeof(int)) writer.Write(new byte[] { 0x26, 4 });
+                isInt[i] = reader.GetFieldType(i) == typeof(int);
+                if (isInt[i]) writer.Write(new byte[] { 0x26, 4 });
                 else writer.Write(new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
                 WriteName(writer, reader.GetName(i));
             }
@@ -219,9 +221,8 @@ namespace SqlServerStandIn
                 writer.Write((byte)0xD1);
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    bool isInt = reader.GetFieldType(i) == typeof(int);
-                    if (reader.IsDBNull(i)) writer.Write(isInt ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF });
-                    else if (isInt) { writer.Write((byte)4); writer.Write(reader.GetInt32(i)); }
+                    if (reader.IsDBNull(i)) writer.Write(isInt[i] ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF });
+                    else if (isInt[i]) { writer.Write((byte)4); writer.Write(reader.GetInt32(i)); }
                     else
                     {
                         byte[] value = Encoding.Unicode.GetBytes(Convert.ToString(reader.GetValue(i)));
@@ -250,7 +251,6 @@ namespace SqlServerStandIn
         // ERROR (class 16) then DONE with the error bit, so that SqlClient throws SqlException
         static void WriteError(BinaryWriter writer, string message)
         {
-            if (message.Length > 2000) message = message.Substring(0, 2000);
             byte[] text = Encoding.Unicode.GetBytes(message);
             writer.Write((byte)0xAA);
             writer.Write((ushort)(4 + 1 + 1 + 2 + text.Length + 1 + 1 + 4));
