@@ -174,7 +174,7 @@ namespace FH_wsWMS
             catch (Exception ex)
             {
                 MensajeDeResultado += ex.Message;
-                generaResultado(1, MensajeDeResultado + ex.Message);
+                generaResultado(1, MensajeDeResultado);
             }
             return lbo_Datos;
         }
