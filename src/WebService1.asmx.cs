@@ -13,31 +13,21 @@ namespace FH_wsWMS
         [WebMethod]
         public string InicioSesion(string Usuario, string password)
         {
-            string lsGUID = "";
-            lsGUID = Wst.IniciaSesion(Usuario, password);
-
-            return lsGUID;
+            return Wst.IniciaSesion(Usuario, password);
         }
 
         //alta de documento
         [WebMethod]
         public string Wst_31(string GUID, string ID_Documento, string documento, string entidad)
         {
-            string Resultado = "";
-
-            Resultado = Wst.InsertaDocumento(GUID, ID_Documento, documento, entidad);
-            return Resultado;
+            return Wst.InsertaDocumento(GUID, ID_Documento, documento, entidad);
         }
 
         //actualizacion de datos de usuario
         [WebMethod]
         public string Wst_32(string GUID, string usuario, string password, string URL)
         {
-            string Resultado = "";
-
-            Resultado = Wst.ActualizaParametros(GUID, usuario, password, URL);
-
-            return Resultado;
+            return Wst.ActualizaParametros(GUID, usuario, password, URL);
         }
     }
 }
