@@ -59,7 +59,7 @@ namespace FH_wsWMS
             if (ds.Tables[0].Rows.Count>0)
             {
                 try { ID_PersonaUsuario = int.Parse(ds.Tables[0].Rows[0]["ID_Persona"].ToString()); }
-                catch { };
+                catch { }
                 lbo_Datos = true;
 
             }
@@ -75,9 +75,9 @@ namespace FH_wsWMS
             BaseDeDatos = "FH_ADS";
 
             Sentencia = "EXEC sp_MELVIFEN_Wst  @Wst = 31 , @Parametro_1 = '" + 
-                EscapaLiteral(GUID.ToString().Trim()) + "', @Parametro_2 = '" + EscapaLiteral(ID_Documento.ToString().Trim()) + 
-                "', @Parametro_3 = '"+ EscapaLiteral(documento.ToString().Trim()) + "', @Parametro_4 = '"+ 
-                EscapaLiteral(entidad.ToString().Trim()) + "'";
+                EscapaLiteral(GUID.Trim()) + "', @Parametro_2 = '" + EscapaLiteral(ID_Documento.Trim()) + 
+                "', @Parametro_3 = '"+ EscapaLiteral(documento.Trim()) + "', @Parametro_4 = '"+ 
+                EscapaLiteral(entidad.Trim()) + "'";
 
 
 
@@ -108,9 +108,9 @@ namespace FH_wsWMS
             BaseDeDatos = "FH_ADS";
 
             Sentencia = "EXEC sp_MELVIFEN_Wst  @Wst = 32  , @Parametro_1 = '" + 
-                EscapaLiteral(GUID.ToString().Trim()) + "', @Parametro_2 = '" + EscapaLiteral(usuario.ToString().Trim()) + 
-                "', @Parametro_3 = '" + EscapaLiteral(password.ToString().Trim()) + "', @Parametro_4 = '" + 
-                EscapaLiteral(URL.ToString().Trim()) + "'";
+                EscapaLiteral(GUID.Trim()) + "', @Parametro_2 = '" + EscapaLiteral(usuario.Trim()) + 
+                "', @Parametro_3 = '" + EscapaLiteral(password.Trim()) + "', @Parametro_4 = '" + 
+                EscapaLiteral(URL.Trim()) + "'";
 
 
 
